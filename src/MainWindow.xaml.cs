@@ -684,7 +684,7 @@ public partial class MainWindow
         StatusDot.Fill = color;
     }
 
-    private static bool IsRoomCode(string value)
+    internal static bool IsRoomCode(string value)
     {
         // This accepts exactly six ASCII digits; other Unicode digits are rejected.
         return value.Length == 6 && value.All(char.IsAsciiDigit);
