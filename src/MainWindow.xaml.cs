@@ -253,7 +253,15 @@ public partial class MainWindow
 
         // The index is clamped because a monitor may have been removed since it was picked.
         _screenIndex = Math.Clamp(_screenIndex, 0, screens.Length - 1);
-        var area = screens[_screenIndex].WorkingArea;
+        var workingArea = screens[_screenIndex].WorkingArea;
+        // Screen reports physical pixels, but Left, Top and Width are device-independent units, so
+        // the area goes through the window's device transform to fit under display scaling.
+        var fromDevice = System.Windows.PresentationSource.FromVisual(this)
+            ?.CompositionTarget?.TransformFromDevice ?? Media.Matrix.Identity;
+        var area = System.Windows.Rect.Transform(
+            new System.Windows.Rect(
+                workingArea.Left, workingArea.Top, workingArea.Width, workingArea.Height),
+            fromDevice);
         // Width stays between 480 and 1180 with a 48-pixel margin: a 1366-wide area gives 1180, an
         // 800-wide area gives 752, and a 400-wide area still gives 480.
         Width = Math.Min(1180, Math.Max(480, area.Width - 48));
