@@ -90,12 +90,12 @@ public partial class MainWindow
     /// In 64-bit processes the Ptr entry points are used. The 32-bit user32 exports only
     /// GetWindowLong and SetWindowLong.
     /// </summary>
-    private static IntPtr GetWindowStyle(IntPtr handle)
+    private static IntPtr GetExtendedWindowStyle(IntPtr handle)
         => IntPtr.Size == 8
             ? GetWindowLongPtr64(handle, GwlExStyle)
             : GetWindowLongPtr32(handle, GwlExStyle);
 
-    private static void SetWindowStyle(
+    private static void SetExtendedWindowStyle(
         IntPtr handle, IntPtr style)
     {
         if (IntPtr.Size == 8)
@@ -174,11 +174,11 @@ public partial class MainWindow
         {
             // The style is widened to 64 bits so the bit operations work the same in 32- and
             // 64-bit processes.
-            var style = GetWindowStyle(_windowHandle).ToInt64();
+            var style = GetExtendedWindowStyle(_windowHandle).ToInt64();
             style = enabled
                 ? style | WsExTransparent
                 : style & ~WsExTransparent;
-            SetWindowStyle(_windowHandle, new IntPtr(style));
+            SetExtendedWindowStyle(_windowHandle, new IntPtr(style));
         }
 
         ResizeMode = enabled
