@@ -306,7 +306,7 @@ public partial class MainWindow
             // use the final index.
             var capturedIndex = screenIndex;
             var screen = Forms.Screen.AllScreens[screenIndex];
-            _ = screenMenu.DropDownItems.Add(
+            screenMenu.DropDownItems.Add(
                 $"Màn hình {screenIndex + 1} " +
                 $"({screen.Bounds.Width}×{screen.Bounds.Height})",
                 null,
@@ -681,7 +681,6 @@ public partial class MainWindow
                 @"[^.!?。！？]+(?:[.!?。！？]+|$)")
             .Select(match => match.Value.Trim())
             .Where(sentence => sentence.Length > 0)
-            .ToArray()
             .TakeLast(Math.Max(1, maximumSentences))
             .ToArray();
     }
